@@ -43,7 +43,7 @@ static class Installer
             520);
         auto = dlg.Check(L.T("Запускать вместе с Windows (в трее)", "Start with Windows (in the tray)"), true);
         desk = dlg.Check(L.T("Ярлык на рабочем столе", "Desktop shortcut"), false);
-        dlg.Add(L.T("Установить", "Install"), System.Windows.Forms.DialogResult.Yes, accent: true);
+        dlg.Add(L.T("Установить", "Install"), System.Windows.Forms.DialogResult.Yes, primary: true);
         dlg.Add(L.T("Без установки", "Run without installing"), System.Windows.Forms.DialogResult.No);
         return dlg;
     }
@@ -124,7 +124,8 @@ static class Installer
 
     static void Shortcut(string link, string target)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        // Mono answers NotImplementedException where Windows would give null.
+        Type? shellType; try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { shellType = null; }
         // Without WScript.Shell no shortcut is made, yet installation still reports success.
         if (shellType == null) return;
         dynamic shell = Activator.CreateInstance(shellType)!;
@@ -143,7 +144,7 @@ static class Installer
             L.T("Удаление", "Uninstall"),
             L.T("Программа, ярлыки и автозапуск будут удалены, привязка компьютера к кабинету — снята.", "The app, shortcuts and autostart will be removed and this computer unlinked from the dashboard."), 520))
         {
-            dlg.Add(L.T("Удалить", "Uninstall"), System.Windows.Forms.DialogResult.Yes, accent: true);
+            dlg.Add(L.T("Удалить", "Uninstall"), System.Windows.Forms.DialogResult.Yes, primary: true);
             dlg.Add(L.T("Отмена", "Cancel"), System.Windows.Forms.DialogResult.Cancel);
             // Anything but Yes, including closing the dialog, cancels with exit code 0, the same
             // code a completed uninstall returns.

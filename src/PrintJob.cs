@@ -98,7 +98,7 @@ internal static class PrintJob
         // is absent or understated.
         if (r.Content.Headers.ContentLength is { } n && n > MaxPdf)
             throw new PrintFailure("лист больше 20 МБ");
-        await using var s = await r.Content.ReadAsStreamAsync();
+        using var s = await r.Content.ReadAsStreamAsync();
         using var ms = new MemoryStream();
         var buf = new byte[65536];
         int got;

@@ -99,7 +99,7 @@ static class Program
         int showIndex = probe.IndexOf("--show");
         if (showIndex >= 0 && showIndex + 1 < probe.Count)
         {
-            if (probe[showIndex + 1] == "about") NorrorioDialog.About(server);
+            if (probe[showIndex + 1] == "about") NorrorioDialog.About(server, null);
             else if (probe[showIndex + 1] == "record") Routine.AskConsent();
             else if (probe[showIndex + 1] == "record-review")
             {
@@ -120,13 +120,13 @@ static class Program
             {
                 // Shown only when an update exists.
                 var release = Updater.CheckAsync(server).GetAwaiter().GetResult();
-                if (release != null) Updater.Ask(release);
+                if (release != null) Updater.Ask(release, null);
             }
             // Each --show mode displays its dialog and exits without taking the instance mutex.
             return 0;
         }
         if (probe.Contains("--uninstall")) return Installer.Uninstall(server);
-        if (probe.Contains("--install")) return Installer.Install(true) ? 0 : 1;
+        if (probe.Contains("--install")) return Installer.Install(true, false) ? 0 : 1;
         if (projectStart is not null) ProjectLaunch.Remember(StateDir, projectStart);
         // A double-clicked, not-yet-installed copy offers to put itself into
         // its place; an installed copy (or --no-install) goes straight to work.
@@ -178,7 +178,7 @@ static partial class ProjectLaunch
     /// <summary>
     /// \A and \z anchor the entire string, so unlike $ they reject a trailing newline.
     /// </summary>
-    static readonly Regex Link = new(@"\Aaxm-automatic://start/?\?norrorio_start/?=(c[0-9]{4,9})\z",
+    static readonly Regex Link = new(@"\Acyralor://start/?\?norrorio_start/?=(c[0-9]{4,9})\z",
         RegexOptions.CultureInvariant);
     static readonly Regex Code = new(@"\Ac[0-9]{4,9}\z", RegexOptions.CultureInvariant);
 
@@ -220,6 +220,9 @@ static partial class ProjectLaunch
     }
 
     static string IntentFile(string dir) => Path.Combine(dir, "project-start");
+
+    /// <summary>The remembered project code, or null when there is none.</summary>
+    public static string? Read(string dir) => File.Exists(IntentFile(dir)) ? Validate(File.ReadAllText(IntentFile(dir), Encoding.ASCII)) : null;
 
     public static bool Remember(string dir, string code)
     {

@@ -80,11 +80,11 @@ internal static class Routine
                 "Press “Start”, do the task as usual and press “Stop”."),
             width: 520);
         d.Line(L.T("Записываются: окна, нажатые кнопки, изменённые поля, копирование.",
-                   "Recorded: windows, pressed buttons, changed fields, copying."), fore: Theme.Muted);
+                   "Recorded: windows, pressed buttons, changed fields, copying."), color: Theme.Muted);
         d.Line(L.T("Не записываются: клавиши, снимки экрана, пароли, текст. От номеров, сумм, ИНН и дат — только отпечатки.",
-                   "Not recorded: keystrokes, screenshots, passwords, text. Numbers, amounts, tax ids and dates — fingerprints only."), fore: Theme.Muted);
+                   "Not recorded: keystrokes, screenshots, passwords, text. Numbers, amounts, tax ids and dates — fingerprints only."), color: Theme.Muted);
         d.Line(L.T("До 30 минут. Перед отправкой покажем все шаги.",
-                   "Up to 30 minutes. You will see every step before sending."), fore: Theme.Muted);
+                   "Up to 30 minutes. You will see every step before sending."), color: Theme.Muted);
         var box = d.Input(L.T("Что за задача, например: «счёт из письма в 1С»",
                               "What task, e.g. “invoice from email into 1C”"));
         d.Add(L.T("Начать запись", "Start recording"), DialogResult.OK, primary: true);
