@@ -32,7 +32,7 @@ namespace CyraLor {
             if (Theme.Logo != null) head.Controls.Add(new PictureBox { Image = Theme.Logo, SizeMode = PictureBoxSizeMode.Zoom,
                 Width = Theme.S(40), Height = Theme.S(40),
                 Margin = new Padding(0, 0, Theme.S(12), 0) });
-            FlowLayoutPanel titles = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown,
+            FlowLayoutPanel titles = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false,
                 BackColor = Color.Transparent, Margin = new Padding(0, Theme.S(2), 0, 0) };
             titles.Controls.Add(Theme.Eyebrow(eyebrow));
             titles.Controls.Add(new Label { UseCompatibleTextRendering = true, Text = title, Font = Theme.Head(15), ForeColor = Theme.Ink,
