@@ -137,7 +137,8 @@ internal static class PrintJob
             doc.DocumentName = name;
             // StandardPrintController spools without showing the progress dialog.
             doc.PrintController = new System.Drawing.Printing.StandardPrintController();
-            if (printer is not null) doc.PrinterSettings.PrinterName = printer;
+            // Mono throws NullReferenceException for a name CUPS lacks, after taking it: IsValid then says false
+            if (printer is not null) try { doc.PrinterSettings.PrinterName = printer; } catch (NullReferenceException) { }
             if (toFile is not null)
             {
                 doc.PrinterSettings.PrintToFile = true;
@@ -158,6 +159,7 @@ internal static class PrintJob
             {
                 var img = pages[i];
                 var area = e.PageSettings.PrintableArea;
+                if (area.IsEmpty) area = e.PageBounds; // Mono never fills PrintableArea
                 float w = area.Width, h = area.Height;
                 // область принтера иногда отдаётся не в той ориентации, что бумага
                 if (e.PageBounds.Width > e.PageBounds.Height != w > h) (w, h) = (h, w);

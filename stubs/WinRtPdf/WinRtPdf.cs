@@ -105,14 +105,15 @@ namespace Windows.Data.Pdf
     {
         public static string Run(string tool, byte[] pdf, string args) => System.Text.Encoding.UTF8.GetString(RunBytes(tool, pdf, args));
 
-        /// <summary>The PDF goes to a temporary file; the tool writes its answer to stdout.</summary>
+        /// <summary>The PDF goes to a temporary file; the tool writes its answer to stdout
+        /// (pdftoppm does so when it is given no output root).</summary>
         public static byte[] RunBytes(string tool, byte[] pdf, string args)
         {
             var file = Path.GetTempFileName();
             try
             {
                 File.WriteAllBytes(file, pdf);
-                var info = new ProcessStartInfo(tool, args + " \"" + file + "\"" + (tool == "pdftoppm" ? " -" : ""))
+                var info = new ProcessStartInfo(tool, args + " \"" + file + "\"")
                     { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
                 using var p = Process.Start(info)!;
                 using var output = new MemoryStream();
