@@ -54,7 +54,7 @@ public class ProgramTests
         return seen;
     }
 
-    private static string Sign(JsonObject m, RsaKeyParameters key)
+    internal static string Sign(JsonObject m, RsaKeyParameters key)
     {
         var payload = AutomaticRelease.Payload(System.Text.Json.JsonDocument.Parse(m.ToJsonString()).RootElement);
         var signer = new PssSigner(new RsaEngine(), new Sha256Digest(), 32);
@@ -65,10 +65,10 @@ public class ProgramTests
         return m.ToJsonString();
     }
 
-    private static RsaKeyParameters DevKey() => (RsaKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(string.Concat(
+    internal static RsaKeyParameters DevKey() => (RsaKeyParameters)PrivateKeyFactory.CreateKey(Convert.FromBase64String(string.Concat(
         File.ReadAllLines(Path.Combine(Root, "stubs", "update-dev-key.pem")).Where(l => !l.StartsWith("#") && !l.StartsWith("-----")))));
 
-    private static JsonObject Manifest(string version, byte[] exe) => new()
+    internal static JsonObject Manifest(string version, byte[] exe) => new()
     {
         ["schema"] = "norrorio.automatic.release/1", ["product"] = "cyralor", ["platform"] = "windows-x64", ["channel"] = "stable",
         ["version"] = version, ["url"] = "https://cabinet.norrorio.example/downloads/CyraLor.exe",
