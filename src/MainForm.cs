@@ -22,11 +22,13 @@ internal sealed class MainForm : Form
     /// A label, so TrayRenderer paints it in the colour its Tag holds.
     /// </summary>
     private readonly ToolStripLabel updateLine = new();
+    private readonly ToolStripMenuItem autoUpdate, autostart, unlink;
     private readonly System.Windows.Forms.Timer updates = new() { Interval = 6 * 60 * 60 * 1000 };
     private readonly bool updatedJustNow, updateNow;
     private string? token, user;
     private CabinetClient.DeviceCode? device;
     private CancellationTokenSource? linking;
+    private Task? attempt;
     /// <summary>
     /// Seconds until the offline screen retries by itself: 15, doubled after each miss up to five
     /// minutes, back to 15 after any answer.
@@ -77,9 +79,9 @@ internal sealed class MainForm : Form
         offline.Retry.Click += (_, _) => _ = Begin();
         offline.RetryDue += () => _ = Begin();
 
-        var autoUpdate = new ToolStripMenuItem(L.T("Обновлять автоматически", "Update automatically"), null, (_, _) => ToggleAutoUpdate());
-        var autostart = new ToolStripMenuItem(L.T("Запускать вместе с Windows", "Start with Windows"), null, (_, _) => Installer.SetAutostart(!Installer.Autostart));
-        var unlink = new ToolStripMenuItem(L.T("Отвязать компьютер", "Unlink this computer"), null, async (_, _) => await Unlink());
+        autoUpdate = new ToolStripMenuItem(L.T("Обновлять автоматически", "Update automatically"), null, (_, _) => ToggleAutoUpdate());
+        autostart = new ToolStripMenuItem(L.T("Запускать вместе с Windows", "Start with Windows"), null, (_, _) => Installer.SetAutostart(!Installer.Autostart));
+        unlink = new ToolStripMenuItem(L.T("Отвязать компьютер", "Unlink this computer"), null, async (_, _) => await Unlink());
         updateLine.Click += async (_, _) => { menu.Close(); await CheckUpdate(quiet: false, ask: true); };
         menu.Items.AddRange(new ToolStripItem[]
         {
@@ -93,13 +95,7 @@ internal sealed class MainForm : Form
             new ToolStripMenuItem(L.T("Выход", "Exit"), null, (_, _) => Application.Exit()),
         });
         // Every opening reads the state afresh: the registry, the settings, the link.
-        menu.Opening += (_, _) =>
-        {
-            autoUpdate.Checked = settings.AutoUpdateOn;
-            autostart.Checked = Installer.Autostart;
-            unlink.Enabled = token != null;
-            ShowUpdateLine();
-        };
+        menu.Opening += (_, _) => MenuState();
         this.tray = new NotifyIcon { Icon = Program.AppIcon, Text = "CyraLor", ContextMenuStrip = menu, Visible = true };
         this.tray.MouseClick += (_, e) => { if (e.Button == MouseButtons.Left) Reveal(); };
         updates.Tick += (_, _) => { if (settings.AutoUpdateOn) _ = CheckUpdate(quiet: true, ask: false); };
@@ -138,24 +134,28 @@ internal sealed class MainForm : Form
             settings.Save();
             tray.ShowBalloonTip(8000, L.T("Автообновление выключено", "Auto-update is off"), off, ToolTipIcon.Warning);
         }
-        if (Program.ShowTrayMenu)
-        {
-            var area = Screen.PrimaryScreen.WorkingArea;
-            menu.Show(new Point(area.Right - Theme.S(8), area.Bottom - Theme.S(8)), ToolStripDropDownDirection.AboveLeft);
-        }
         switch (Program.Demo)
         {
             case "link":
                 link.ShowCode("KBTR-7QXZ", 600);
-                return;
+                break;
             case "offline":
                 Put(offline);
                 offline.Arm(NoAnswer, 75, DateTime.UtcNow.AddMinutes(-42));
-                return;
+                break;
+            default:
+                updates.Start();
+                if (settings.AutoUpdateOn || updateNow) _ = CheckUpdate(quiet: !updateNow, ask: false);
+                _ = Begin();
+                break;
         }
-        updates.Start();
-        if (settings.AutoUpdateOn || updateNow) _ = CheckUpdate(quiet: !updateNow, ask: false);
-        _ = Begin();
+        if (Program.ShowTrayMenu)
+        {
+            // Filled before Show: Mono places the menu by its size before Opening changes it.
+            MenuState();
+            var area = Screen.PrimaryScreen.WorkingArea;
+            menu.Show(new Point(area.Right - Theme.S(8), area.Bottom - Theme.S(8)), ToolStripDropDownDirection.AboveLeft);
+        }
     }
 
     /// <summary>
@@ -171,9 +171,11 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Start and every retry: the stored token opens the dashboard, none starts linking.
+    /// Start and every retry: the stored token opens the dashboard, none starts linking. A retry
+    /// while one is still waiting for an answer joins it.
     /// </summary>
-    private Task Begin() => (token = TokenStore.Read(server)) is null ? Link() : Dashboard();
+    private Task Begin() => attempt is { IsCompleted: false } ? attempt
+        : attempt = (token = TokenStore.Read(server)) is null ? Link() : Dashboard();
 
     private void Put(Control screen)
     {
@@ -393,8 +395,12 @@ internal sealed class MainForm : Form
         if (settings.AutoUpdateOn) _ = CheckUpdate(quiet: true, ask: false);
     }
 
-    private void ShowUpdateLine()
+    private void MenuState()
     {
+        autoUpdate.Checked = settings.AutoUpdateOn;
+        autostart.Checked = Installer.Autostart;
+        unlink.Enabled = token != null;
+        // The update line.
         updateLine.Tag = null;
         if (settings.AutoUpdateOff is { } off) { updateLine.Text = off; updateLine.Tag = Theme.Warning; }
         else if (settings.UpdateFound is { } v) { updateLine.Text = L.T("Установить версию ", "Install version ") + v; updateLine.Tag = Theme.Accent; }

@@ -93,7 +93,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private readonly Label address = new() { Dock = DockStyle.Top, AutoSize = false, Height = 28, Padding = new Padding(8, 6, 8, 0) };
+        private readonly Label address = new() { UseMnemonic = false, Dock = DockStyle.Top, AutoSize = false, Height = 28, Padding = new Padding(8, 6, 8, 0) };
         private readonly FlowLayoutPanel page = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(16) };
         private double zoom = 1;
         private string current = "";
@@ -104,7 +104,10 @@ namespace Microsoft.Web.WebView2.WinForms
             Controls.Add(address);
             address.BackColor = SystemColors.Control;
             page.BackColor = Color.White;
-            page.MouseWheel += (_, e) => { if (ModifierKeys == Keys.Control) ZoomFactor *= e.Delta > 0 ? 1.1 : 1 / 1.1; };
+            // A click on the page gives it the keyboard, as in the engine.
+            SetStyle(ControlStyles.Selectable, true);
+            page.MouseDown += (_, _) => Focus();
+            MouseWheel += (_, e) => { if (ModifierKeys == Keys.Control) ZoomFactor *= e.Delta > 0 ? 1.1 : 1 / 1.1; };
         }
 
         public CoreWebView2? CoreWebView2 { get; private set; }
@@ -131,11 +134,11 @@ namespace Microsoft.Web.WebView2.WinForms
             current = uri;
             Address();
             page.Controls.Clear();
-            page.Controls.Add(new Label { Text = title, AutoSize = true, Font = new Font(page.Font.FontFamily, page.Font.Size * 1.6f, FontStyle.Bold) });
-            page.Controls.Add(new Label { Text = status + (CoreWebView2!.Settings.AreDevToolsEnabled ? " · DevTools (F12)" : ""), AutoSize = true, ForeColor = Color.Gray });
+            page.Controls.Add(new Label { Text = title, UseMnemonic = false, AutoSize = true, Font = new Font(page.Font.FontFamily, page.Font.Size * 1.6f, FontStyle.Bold) });
+            page.Controls.Add(new Label { UseMnemonic = false, Text = status + (CoreWebView2!.Settings.AreDevToolsEnabled ? " · DevTools (F12)" : ""), AutoSize = true, ForeColor = Color.Gray });
             foreach (var (target, blank) in links)
             {
-                var link = new LinkLabel { Text = target + (blank ? "  ↗" : ""), AutoSize = true };
+                var link = new LinkLabel { UseMnemonic = false, Text = target + (blank ? "  ↗" : ""), AutoSize = true };
                 link.LinkClicked += (_, _) => CoreWebView2.Open(target, blank);
                 page.Controls.Add(link);
             }
