@@ -348,11 +348,15 @@ internal sealed class MainForm : Form
         base.OnFormClosing(e);
     }
 
-    protected override void OnFormClosed(FormClosedEventArgs e)
+    protected override void Dispose(bool disposing)
     {
-        tray.Visible = false;
-        tray.Dispose();
-        base.OnFormClosed(e);
+        if (disposing)
+        {
+            linking?.Cancel();
+            updates.Dispose();
+            tray.Dispose();
+        }
+        base.Dispose(disposing);
     }
 
     // ---- Обновления ---------------------------------------------------
