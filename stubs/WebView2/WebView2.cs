@@ -11,12 +11,11 @@ namespace Microsoft.Web.WebView2.Core
 {
     public sealed class CoreWebView2Environment
     {
-        internal string? UserDataFolder;
         // The engine keeps its profile there; the stand-in only makes the folder.
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
         {
             if (userDataFolder != null) System.IO.Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -56,26 +55,31 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2(WinForms.WebView2 view) => this.view = view;
         public CoreWebView2Settings Settings { get; } = new();
         public event System.EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
+        private int navigation;
 
         public async void Navigate(string uri)
         {
             var start = new CoreWebView2NavigationStartingEventArgs(uri);
             view.Raise(start);
             if (start.Cancel) return;
-            view.Show(uri, "…", "", []);
+            // A newer navigation replaces this one, as in the engine.
+            var id = ++navigation;
+            view.Render(uri, "…", "", []);
             try
             {
                 using var r = await http.GetAsync(uri);
                 var html = await r.Content.ReadAsStringAsync();
+                if (id != navigation) return;
                 var title = Regex.Match(html, @"<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase).Groups[1].Value;
                 var links = Regex.Matches(html, @"<a\s+href=""([^""]*)""(\s+target=""_blank"")?[^>]*>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase)
                     .Cast<Match>().Select(m => (new System.Uri(new System.Uri(uri), System.Net.WebUtility.HtmlDecode(m.Groups[1].Value)).AbsoluteUri, m.Groups[2].Success)).ToArray();
-                view.Show(uri, System.Net.WebUtility.HtmlDecode(title), "HTTP " + (int)r.StatusCode, links);
+                view.Render(uri, System.Net.WebUtility.HtmlDecode(title), "HTTP " + (int)r.StatusCode, links);
                 view.Raise(new CoreWebView2NavigationCompletedEventArgs(r.IsSuccessStatusCode, CoreWebView2WebErrorStatus.Unknown));
             }
             catch (System.Exception e)
             {
-                view.Show(uri, "", e.GetType().Name + ": " + e.Message, []);
+                if (id != navigation) return;
+                view.Render(uri, "", e.GetType().Name + ": " + e.Message, []);
                 view.Raise(new CoreWebView2NavigationCompletedEventArgs(false, e is TaskCanceledException ? CoreWebView2WebErrorStatus.Timeout : CoreWebView2WebErrorStatus.CannotConnect));
             }
         }
@@ -129,13 +133,13 @@ namespace Microsoft.Web.WebView2.WinForms
         internal void Raise(CoreWebView2NavigationStartingEventArgs e) => NavigationStarting?.Invoke(this, e);
         internal void Raise(CoreWebView2NavigationCompletedEventArgs e) => NavigationCompleted?.Invoke(this, e);
 
-        internal void Show(string uri, string title, string status, (string Uri, bool Blank)[] links)
+        internal void Render(string uri, string title, string status, (string Uri, bool Blank)[] links)
         {
             current = uri;
             Address();
             page.Controls.Clear();
             page.Controls.Add(new Label { Text = title, UseMnemonic = false, AutoSize = true, Font = new Font(page.Font.FontFamily, page.Font.Size * 1.6f, FontStyle.Bold) });
-            page.Controls.Add(new Label { UseMnemonic = false, Text = status + (CoreWebView2!.Settings.AreDevToolsEnabled ? " · DevTools (F12)" : ""), AutoSize = true, ForeColor = Color.Gray });
+            page.Controls.Add(new Label { UseMnemonic = false, Text = status + (CoreWebView2!.Settings.AreDevToolsEnabled ? " · DevTools enabled" : ""), AutoSize = true, ForeColor = Color.Gray });
             foreach (var (target, blank) in links)
             {
                 var link = new LinkLabel { UseMnemonic = false, Text = target + (blank ? "  ↗" : ""), AutoSize = true };
