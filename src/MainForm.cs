@@ -285,6 +285,9 @@ internal sealed class MainForm : Form
     {
         web = new WebView2 { Dock = DockStyle.Fill, ZoomFactor = settings.Zoom, Visible = false };
         Controls.Add(web);
+        // The engine starts on the control's window handle, which a hidden control (or one in a
+        // window kept in the tray) has not made yet.
+        _ = web.Handle;
         await web.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, Program.WebDataDir));
         web.CoreWebView2!.Settings.AreDevToolsEnabled = Program.Debug;
         // The cabinet's own pages stay in the window, any other address opens in the browser.
