@@ -11,13 +11,25 @@ namespace CyraLor.Tests;
 public class MainFormTests(CabinetStandIn stand) : IClassFixture<CabinetStandIn>, IDisposable
 {
     private readonly List<MainForm> forms = [];
+    private readonly Loop loop = new();
+
+    /// <summary>The window thread's queue for awaits, drained by Until. Mono's
+    /// WindowsFormsSynchronizationContext posts to the first thread that made one, and xunit runs
+    /// test classes on other threads: AutoInstall is off while a test runs.</summary>
+    private sealed class Loop : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> posts = new();
+        public override void Post(SendOrPostCallback d, object? state) => posts.Enqueue((d, state));
+        public void Run() { while (posts.TryDequeue(out var p)) p.Item1(p.Item2); }
+    }
 
     private static void Set(string property, object? value) => typeof(Program).GetProperty(property)!.SetValue(null, value);
 
     /// <summary>A start for this server: its own StateDir, as --server gives it.</summary>
     private MainForm Start(Uri server, bool tray = false)
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(loop);
         Set(nameof(Program.ServerArg), server.ToString());
         var form = new MainForm(new CabinetClient(server), tray, updatedJustNow: false, updateNow: false);
         forms.Add(form);
@@ -25,12 +37,13 @@ public class MainFormTests(CabinetStandIn stand) : IClassFixture<CabinetStandIn>
         return form;
     }
 
-    private static void Until(Func<bool> done, int seconds = 30)
+    private void Until(Func<bool> done, int seconds = 30)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(30))
         {
             Assert.True(DateTime.UtcNow < end, "timed out");
             Application.DoEvents();
+            loop.Run();
         }
     }
 
@@ -50,7 +63,7 @@ public class MainFormTests(CabinetStandIn stand) : IClassFixture<CabinetStandIn>
     }
 
     /// <summary>A person confirms or declines the next code the window shows.</summary>
-    private static string Confirmed(MainForm f, Uri server, string action, string old = "")
+    private string Confirmed(MainForm f, Uri server, string action, string old = "")
     {
         Until(() => Code(f) != "" && Code(f) != old);
         Confirm(server, Code(f), action).GetAwaiter().GetResult();
@@ -159,7 +172,7 @@ public class MainFormTests(CabinetStandIn stand) : IClassFixture<CabinetStandIn>
         try
         {
             var f = Start(new Uri($"http://127.0.0.1:{CabinetStandIn.FreePort()}/"));
-            for (var i = 0; i < 50; i++) { Application.DoEvents(); Thread.Sleep(20); }
+            for (var i = 0; i < 50; i++) { Application.DoEvents(); loop.Run(); Thread.Sleep(20); }
             Assert.Equal(demo == "link" ? "KBTR-7QXZ" : "", Code(f));
             Assert.Equal(demo == "offline", Shown<OfflineScreen>(f) != null);
             Assert.Null(Settings.Load().UpdateChecked);
@@ -173,5 +186,6 @@ public class MainFormTests(CabinetStandIn stand) : IClassFixture<CabinetStandIn>
         if (Directory.Exists(Program.StateDir)) Directory.Delete(Program.StateDir, true);
         Set(nameof(Program.ServerArg), null);
         SynchronizationContext.SetSynchronizationContext(null);
+        WindowsFormsSynchronizationContext.AutoInstall = true;
     }
 }
