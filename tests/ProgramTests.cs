@@ -14,7 +14,7 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 
 // Program state (StateDir, the Mono registry, L.En, Routine.QueueDir) is process-wide.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: CollectionBehavior(CollectionBehavior.CollectionPerAssembly, DisableTestParallelization = true)]
 
 namespace CyraLor.Tests;
 
@@ -40,6 +40,7 @@ public class ProgramTests
     internal static List<string> Answer(DialogResult result, Action<Form>? act = null)
     {
         var seen = new List<string>();
+        Application.DoEvents();   // Mono starts a Timer only on a thread that has a message queue
         var timer = new System.Windows.Forms.Timer { Interval = 150 };
         timer.Tick += (_, _) =>
         {
