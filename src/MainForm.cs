@@ -269,10 +269,8 @@ internal sealed class MainForm : Form
     {
         // The cabinet is told first; without an answer the local token goes anyway.
         if (token != null) await api.LogoutAsync(token);
-        TokenStore.Delete(server);
-        token = user = null;
         Reveal();
-        await Link();
+        Relink();
     }
 
     private async Task ShowWeb()
