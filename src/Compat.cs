@@ -72,13 +72,6 @@ public sealed class PssRsa : RSA
         return sha.ComputeHash(data, offset, count);
     }
 
-    protected override byte[] HashData(Stream data, HashAlgorithmName hashAlgorithm)
-    {
-        if (hashAlgorithm != HashAlgorithmName.SHA256) throw new CryptographicException("SHA-256 only");
-        using var sha = SHA256.Create();
-        return sha.ComputeHash(data);
-    }
-
     public override bool VerifyHash(byte[] hash, byte[] signature, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding)
     {
         if (hashAlgorithm != HashAlgorithmName.SHA256 || padding != RSASignaturePadding.Pss || key.Modulus is null) return false;
