@@ -42,13 +42,13 @@ internal static class PrintJob
         try { url = Uri.UnescapeDataString(raw); }
         catch { return null; }
         // Хвостовой слэш, якорь и строка запроса отбрасываются.
-        url = url.Trim().TrimEnd('/');
         // Fragment and query are cut before matching because the regex ends at the id and would
         // reject them.
         var at = url.IndexOf('#');
         if (at >= 0) url = url[..at];
         var q = url.IndexOf('?');
         if (q >= 0) url = url[..q];
+        url = url.Trim().TrimEnd('/');
         return Allowed.IsMatch(url) ? url : null;
     }
 

@@ -130,6 +130,7 @@ public class PrintTests(SheetServer sheets) : IClassFixture<SheetServer>
     [InlineData("norrorio-print://https://n8n.norrorio.example/p/g/north/0123456789abcdef/", true)]
     [InlineData("norrorio-print:https%3A%2F%2Fn8n.norrorio.example%2Fp%2Fg%2Fnorth%2F0123456789abcdef", true)]
     [InlineData("norrorio-print:https://n8n.norrorio.example/p/g/north/0123456789abcdef?x=1#top", true)]
+    [InlineData("norrorio-print:https://n8n.norrorio.example/p/g/north/0123456789abcdef/?x=1", true)]
     [InlineData("norrorio-print:https://n8n.norrorio.example.evil.com/p/g/north/0123456789abcdef", false)]
     [InlineData("norrorio-print:https://evil.example/p/g/north/0123456789abcdef", false)]
     [InlineData("norrorio-print:http://n8n.norrorio.example/p/g/north/0123456789abcdef", false)]
