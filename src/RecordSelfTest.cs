@@ -20,7 +20,6 @@ internal static class RecordSelfTest
         // The label names the field for UI Automation, as a label before a field does on Windows.
         var field = new TextBox { AccessibleName = label.Text, Width = Theme.S(240), Font = Theme.Body(10f) };
         var done = Theme.Button(L.T("Готово", "Done"), primary: true);
-        done.Click += (_, _) => form.Close();
         row.Controls.AddRange([label, field, done]);
         form.Controls.Add(row);
         using var minute = new System.Windows.Forms.Timer { Interval = 60_000 };
@@ -49,6 +48,7 @@ internal static class RecordSelfTest
         psi.ArgumentList.Add(title);
         using var target = Process.Start(psi)!;
         using var rec = new Recorder("self-test");
+        Clipboard.Clear();                                   // an earlier run's 4512 would not count as a copy
         rec.Start();
         try
         {
