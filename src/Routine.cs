@@ -154,13 +154,14 @@ internal static class Routine
                 var project = item["project_id"]?.GetValue<long?>();
                 // The token is assumed non-null here, so callers must check it before flushing.
                 var result = await api.PostEpisodeAsync(token!, project, item["body"]!.AsObject());
-                // One rejected upload ends the pass. Any exception does too. The file stays, along
-                // with every file not yet tried, for the next flush.
+                // One rejected upload ends the pass. The file stays, along with every file not yet
+                // tried, for the next flush. A file that can't be read or parsed stays too, and the
+                // pass goes on with the next one.
                 if (result != CabinetClient.Ingest.Sent) break;   // не принято: подождать
                 // A file is deleted only after the dashboard answered Sent.
                 File.Delete(file);
             }
-            catch { break; }
+            catch { continue; }
         }
     }
 }
