@@ -69,7 +69,7 @@ namespace CyraLor {
                 // The scroll bar width is always reserved, so text does not re-wrap when the bar
                 // appears. The floor is 180. Example: client width 520 with 16 px padding on each
                 // side gives 520 − 32 − 17 = 471.
-                int limit = 180, avail = Math.Max(limit, body.ClientSize.Width - body.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
+                int avail = Math.Max(180, body.ClientSize.Width - body.Padding.Horizontal - SystemInformation.VerticalScrollBarWidth);
                 buttons.MaximumSize = new Size(avail, 0);
                 buttons.WrapContents = true;
                 foreach (Control c in body.Controls) {
@@ -88,7 +88,7 @@ namespace CyraLor {
                             if (o is FlowLayoutPanel row) { row.MaximumSize = new Size(Math.Max(120, avail - Theme.S(this, 62)), 0);
                                 // Every child gets the row's cap, so no single item can push past
                                 // it.
-                                foreach (object p in row.Controls) ((Control)p).MaximumSize = row.MaximumSize; }
+                                foreach (Control p in row.Controls) p.MaximumSize = row.MaximumSize; }
                         }
                     }
                 }
@@ -134,15 +134,13 @@ namespace CyraLor {
         }
         /// Текстовая строка в шрифте окна, над кнопками.
         public void Line(string text, Color? color = null) {
-            Control.ControlCollection c = body.Controls;
-            c.Add(new Label { Text = text, Font = Theme.Body(10), ForeColor = color ?? Theme.Dim,
+            body.Controls.Add(new Label { Text = text, Font = Theme.Body(10), ForeColor = color ?? Theme.Dim,
                 AutoSize = true, MaximumSize = new Size(ClientSize.Width - Theme.S(60), 0),
                 Margin = new Padding(0, Theme.S(2), 0, Theme.S(2)) });
             body.Controls.SetChildIndex(buttons, body.Controls.Count - 1);
         }
         public NorrorioButton Add(string text, DialogResult result, bool primary = false) {
-            // Theme.Button must return a NorrorioButton, or the cast throws.
-            NorrorioButton b = (NorrorioButton)Theme.Button(text, primary);
+            NorrorioButton b = Theme.Button(text, primary);
             b.Margin = new Padding(0, 0, Theme.S(10), 0);
             // Any button made here closes the dialog with its own result.
             b.Click += (_, _) => { DialogResult = result; Close(); };
@@ -155,7 +153,7 @@ namespace CyraLor {
         }
         /// Кнопка, которая не закрывает окно: проверить, обновить, скопировать.
         public NorrorioButton Action(string text, Action<NorrorioButton> run) {
-            NorrorioButton b = (NorrorioButton)Theme.Button(text, false);
+            NorrorioButton b = Theme.Button(text, false);
             b.Margin = new Padding(0, 0, Theme.S(10), 0);
             b.Click += (_, _) => run(b);
             buttons.Controls.Add(b);

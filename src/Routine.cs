@@ -190,8 +190,8 @@ internal sealed class RecordBar : Form
         row.Controls.Add(new Label { Text = "●", AutoSize = true, ForeColor = Theme.Danger,
             Font = Theme.Body(13f), Margin = new Padding(0, Theme.S(4), 0, 0) });
         row.Controls.Add(state);
-        var stop = (NorrorioButton)Theme.Button(L.T("Стоп", "Stop"), primary: true);
-        var cancel = (NorrorioButton)Theme.Button(L.T("Отменить", "Cancel"), primary: false);
+        var stop = Theme.Button(L.T("Стоп", "Stop"), primary: true);
+        var cancel = Theme.Button(L.T("Отменить", "Cancel"), primary: false);
         stop.Click += (_, _) => { closedByButton = true; finish(true); };
         cancel.Click += (_, _) => { closedByButton = true; finish(false); };
         row.Controls.Add(stop);
