@@ -9,7 +9,7 @@ internal sealed class Settings
     /// <summary>
     /// The file sits in the per-machine state directory.
     /// </summary>
-    private static string Path_ => System.IO.Path.Combine(Program.StateDir, "settings.json");
+    private static string FilePath => System.IO.Path.Combine(Program.StateDir, "settings.json");
     public long? ProjectId { get; set; }
     public string? ProjectEntryCode { get; set; }
     public int[]? Bounds { get; set; }
@@ -54,7 +54,7 @@ internal sealed class Settings
     public static Settings Load()
     {
         // A missing, unreadable or corrupt file, or a literal null, all yield empty settings.
-        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path_)) ?? new(); }
+        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new(); }
         catch { return new(); }
     }
 
@@ -66,9 +66,9 @@ internal sealed class Settings
             Directory.CreateDirectory(Program.StateDir);
             // Writing to a temp file and moving it over means an interrupted write leaves the
             // previous file whole.
-            string tmp = Path_ + ".tmp";
+            string tmp = FilePath + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(this));
-            File.Move(tmp, Path_, overwrite: true);
+            File.Move(tmp, FilePath, overwrite: true);
         }
         catch { /* the cabinet remains the source of truth */ }
     }

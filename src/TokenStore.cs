@@ -7,24 +7,24 @@ namespace CyraLor;
 /// пользователя Windows (DPAPI).</summary>
 internal static class TokenStore
 {
-    private static string File_(Uri server) => Path.Combine(Program.StateDir, "token-" + Convert.ToHexString(SHA256.HashData(
+    private static string FilePath(Uri server) => Path.Combine(Program.StateDir, "token-" + Convert.ToHexString(SHA256.HashData(
         Encoding.UTF8.GetBytes(server.GetLeftPart(UriPartial.Authority).ToLowerInvariant())))[..16] + ".bin");
 
     /// <summary>Null when there is none or it cannot be decrypted by this user.</summary>
     public static string? Read(Uri server)
     {
-        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(File_(server)), null, DataProtectionScope.CurrentUser)); }
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FilePath(server)), null, DataProtectionScope.CurrentUser)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException) { return null; }
     }
 
     public static void Write(Uri server, string token)
     {
         Directory.CreateDirectory(Program.StateDir);
-        File.WriteAllBytes(File_(server), ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
+        File.WriteAllBytes(FilePath(server), ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
     }
 
     public static void Delete(Uri server)
     {
-        try { File.Delete(File_(server)); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        try { File.Delete(FilePath(server)); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 }
